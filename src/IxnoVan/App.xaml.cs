@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace IxnoVan
+{
+    public partial class App : Application
+    {
+    }
+}
