@@ -18,8 +18,8 @@ using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Turbine_Printer.Models;
-using Turbine_Printer.Services;
+using Models;
+using Services;
 using Trace = System.Diagnostics.Trace;
 
 namespace Turbine_Printer

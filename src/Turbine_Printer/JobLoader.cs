@@ -12,8 +12,8 @@ using RestSharp;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using Turbine_Printer.Models;
-using Turbine_Printer.Services;
+using Models;
+using Services;
 using System.Reflection;
 using log4net;
 using System.Net;
@@ -151,7 +151,7 @@ namespace Turbine_Printer
 
         public Batch GetCurrentBatch(int employee_id, string batch_id = null,
                                      string after_job_id = null, string variant_type = null,
-                                     IEnumerable<int> skip_batch_ids = null, bool auto_load = false)
+                                     IEnumerable<int> skip_batch_ids = null, bool forAutoLoad = false)
         {
             string action_path = "print_batches";
             // With a batch id the named batch is fetched, e.g. batch_id "42" gives
@@ -178,7 +178,7 @@ namespace Turbine_Printer
                 request.AddQueryParameter("skip_batch_ids", string.Join(",", skip_batch_ids));
 
             // Cold-start auto-pick flag; manual loaders leave it unset.
-            if (auto_load)
+            if (forAutoLoad)
                 request.AddQueryParameter("auto_load", "true");
 
             IRestResponse response = client.Execute(request);

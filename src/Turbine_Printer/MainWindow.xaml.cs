@@ -25,8 +25,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Turbine_Printer.Models;
-using Turbine_Printer.Services;
+using Models;
+using Services;
 using log4net;
 
 using RestSharp;

@@ -1,8 +1,0 @@
-namespace IxnoVan {
-
-    /// <summary>
-    /// App
-    /// </summary>
-    public partial class App : System.Windows.Application {
-    }
-}
