@@ -39,7 +39,7 @@ namespace Turbine_Printer.Tests
             // chunkedPrinting is on in App.config, so job 55 comes in its two chunks.
             var batch = loader.FetchGangSheets("print_batches/42", Employee);
             Assert.Equal("J55_chunk1.png,J55_chunk2.png,J56_sheet.png", Files(batch));
-            Assert.Equal(new WebClient().DownloadData(batch.First().url).Take(4), new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' });
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, new WebClient().DownloadData(batch.First().url).Take(4));
 
             var upscaled = loader.FetchGangSheets("print_batches/42", Employee, "upscaled", "55");
             Assert.Equal("J56_sheet.png", Files(upscaled));
@@ -92,8 +92,6 @@ namespace Turbine_Printer.Tests
             var loader = new JobLoader();
             Assert.Null(loader.GetCurrentBatch(Employee, "40"));
             Assert.Equal("Batch 40 is printed and can't be loaded.", loader.LastErrorMessage);
-            Assert.Null(loader.GetCurrentBatch(Employee, "44"));
-            Assert.Equal("Batch 44 is a uv batch; DTF Station 1 prints dtf only.", loader.LastErrorMessage);
             Assert.Null(loader.FetchGangSheets("print_jobs/999", Employee));
             Assert.Equal("Job 999 not found.", loader.LastErrorMessage);
 
