@@ -3,7 +3,7 @@
  * OnProcessedFolderChanged. A .plt file is uploaded when the storage location is "aws" and is
  * otherwise moved to the printer hot folder. Files ending in .png, .xml or .pdf are also moved
  * there, and any other file is deleted. The timer is paused for the whole pass, and a file that a
- * move leaves in place is seen again on the next pass.
+ * move or a failed upload leaves in place is seen again on the next pass.
  */
 using System;
 using System.IO;
@@ -69,7 +69,16 @@ namespace Turbine_Printer
             {
                 string file_name = Path.GetFileName(file.FullName);
                 log.DebugFormat(String.Format("Found files in Caldera hotfolder: {0}.", file_name));
-                OnProcessedFolderChanged(file.FullName);
+                try
+                {
+                    OnProcessedFolderChanged(file.FullName);
+                }
+                catch (Exception ex)
+                {
+                    // A failed upload or move leaves the file for the next pass, and the timer
+                    // below still restarts.
+                    log.ErrorFormat("Caught error, retrying later: {0}", ex);
+                }
             }
             numberOfEmptyChecks++;
             numberOfEmptyChecksToThrowError++;
@@ -111,11 +120,10 @@ namespace Turbine_Printer
             // when its write time equals lastRead.
             string[] fileExtensionTypeToPrint = { ".plt" };
             string[] fileExtensionTypeToDelete = { ".plt", ".png", ".xml", ".pdf" };
-            var extension = Path.GetExtension(changed_file_path);
+            // Lower-cased, so "file.PLT" is handled as "file.plt".
+            var extension = Path.GetExtension(changed_file_path).ToLowerInvariant();
             DateTime last_write = File.GetLastWriteTime(changed_file_path);
 
-            // The extension comparison is case-sensitive, so "file.PLT" is not printable here and
-            // falls through to the delete branch.
             if (fileExtensionTypeToPrint.Any(extension.Equals) && last_write != lastRead && changed_file_path.Length > 0)
             {
                 log.DebugFormat("Found supported file format: " + changed_file_path + ", moving or uploading.");

@@ -1,5 +1,5 @@
 /*
- * Uploads one finished print file to S3 and then removes the local copy. StartUpload pulls a job
+ * Uploads one finished print file to S3 and, once it is uploaded, removes the local copy. StartUpload pulls a job
  * id from the file name, skips names whose id has no digit, then calls LoadProfileCredentials,
  * SetJobData and UploadFileToS3Async in that order. SetJobData stores the file path, id and object
  * key in instance fields, and the upload reads them. ClearUploadedFile then deletes the file and
@@ -41,8 +41,8 @@ namespace Turbine_Printer
         private string uploadKey;
         private string uploadId;
         /// <summary>
-        /// Static, so each LoadProfileCredentials call replaces the client for every instance;
-        /// transferUtility stays per instance and keeps the client that its own last call created.
+        /// Static, so each LoadProfileCredentials call disposes and replaces the client for every
+        /// instance; transferUtility stays per instance and keeps the client its own last call created.
         /// </summary>
         private static IAmazonS3 s3Client;
 
@@ -85,6 +85,7 @@ namespace Turbine_Printer
         bool LoadProfileCredentials()
         {
             log.DebugFormat("Loding credentials for upload and creating transfer utility.");
+            s3Client?.Dispose();
             s3Client = new AmazonS3Client(
                 (Amazon.Runtime.AWSCredentials)awsCredentials,
                 bucketRegion
@@ -119,17 +120,14 @@ namespace Turbine_Printer
                 };
 
                 await this.transferUtility.UploadAsync(request);
+                log.DebugFormat(string.Format("Completed file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey));
+                ClearUploadedFile(this.uploadFile);
             }
             catch (Exception e)
             {
-                // Only the message is logged and the exception is not rethrown, so the awaiting
-                // StartUpload call completes normally.
-                log.DebugFormat(e.Message);
-            }
-            finally
-            {
-                log.DebugFormat(string.Format("Completed file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey));
-                ClearUploadedFile(this.uploadFile);
+                // The local file stays, and the awaiting StartUpload call fails with the error.
+                log.ErrorFormat("Upload failed, keeping the file: {0}", e.Message);
+                throw;
             }
         }
 

@@ -31,12 +31,12 @@ namespace Turbine_Printer.Tests
         {
             Directory.CreateDirectory(Cut);
             if (Directory.Exists(Printer)) Directory.Delete(Printer, true);
-            foreach (var name in new[] { "cut-551_front.plt", "proof.png", "layout.xml", "sheet.pdf", "scratch.tmp" }) Write(name);
+            foreach (var name in new[] { "cut-551_front.plt", "cut-553_side.PLT", "proof.png", "layout.xml", "sheet.pdf", "scratch.tmp" }) Write(name);
             new BulkFileWatcher().Start();
             try
             {
                 WaitUntil(() => !Directory.EnumerateFiles(Cut).Any());
-                Assert.Equal(new[] { "cut-551_front.plt", "layout.xml", "proof.png", "sheet.pdf" },
+                Assert.Equal(new[] { "cut-551_front.plt", "cut-553_side.PLT", "layout.xml", "proof.png", "sheet.pdf" },
                     Directory.GetFiles(Printer).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
 
                 Settings.Set("storageLocation", "aws");
@@ -51,6 +51,15 @@ namespace Turbine_Printer.Tests
                 var s3 = new AmazonS3Client(ConfigurationService.BucketAccessKey, ConfigurationService.BucketSecretToken, Amazon.RegionEndpoint.USEast1);
                 using (var body = new StreamReader((await s3.GetObjectAsync(ConfigurationService.BucketName, "cuts/552/cut-552_back.plt")).ResponseStream))
                     Assert.Equal("cut-552_back.plt", body.ReadToEnd());
+
+                // A failed upload keeps the file, and the watcher uploads it on a later pass.
+                Settings.Set("bucketName", "no-such-bucket");
+                Write("cut-554_back.plt");
+                Thread.Sleep(3000);
+                Assert.True(File.Exists(Path.Combine(Cut, "cut-554_back.plt")));
+                Settings.Set("bucketName", "cut-files");
+                WaitUntil(() => !File.Exists(Path.Combine(Cut, "cut-554_back.plt")));
+                await s3.GetObjectAsync(ConfigurationService.BucketName, "cuts/554/cut-554_back.plt");
             }
             finally
             {
