@@ -54,8 +54,9 @@ namespace Turbine_Printer
         /// </summary>
         private static System.Timers.Timer jobQueryInterval;
         /// <summary>
-        /// Failure timer created with the others; when it fires it fails the load only if the RIP
-        /// queue has drained, otherwise it restarts.
+        /// Failure timer created with the others, started with polling at each submission and
+        /// stopped when the cycle's layout is output; when it fires it fails the load only if the
+        /// RIP queue has drained, otherwise it restarts.
         /// </summary>
         private static System.Timers.Timer jobFailTimeOut;
         /// <summary>
@@ -246,6 +247,7 @@ namespace Turbine_Printer
         {
             log.DebugFormat("Timer for JOB QUERY STARTED.");
             if (jobQueryInterval != null) { jobQueryInterval.Start(); }
+            if (jobFailTimeOut != null) { jobFailTimeOut.Start(); }
         }
 
         /// <summary>
@@ -381,7 +383,7 @@ namespace Turbine_Printer
         /// <summary>
         /// Does nothing when Turbine set no times. Otherwise keeps the PC awake and arms a one-shot
         /// timer whose Elapsed handler runs the load on the UI thread and only then arms the next
-        /// slot, so a long load delays the re-arm instead of overlapping it.
+        /// slot, even when the load throws, so a long load delays the re-arm instead of overlapping it.
         /// </summary>
         private void StartAutoLoadTimer()
         {
@@ -393,8 +395,14 @@ namespace Turbine_Printer
             autoLoadInterval = new System.Timers.Timer { AutoReset = false };
             autoLoadInterval.Elapsed += (s, e) =>
             {
-                this.Dispatcher.Invoke(() => { RunScheduledLoad(); });
-                ArmNextAutoLoad(nextAutoLoadAt);
+                try
+                {
+                    this.Dispatcher.Invoke(() => { RunScheduledLoad(); });
+                }
+                finally
+                {
+                    ArmNextAutoLoad(nextAutoLoadAt);
+                }
             };
             // The first slot is the next one after the current time.
             ArmNextAutoLoad(DateTime.Now);
@@ -554,6 +562,7 @@ namespace Turbine_Printer
                         log.DebugFormat("Layout found with output true. Job is complete ripping.");
                         log.DebugFormat("Current job has completed ripping the layout.");
 
+                        jobFailTimeOut.Stop();
                         CompleteJobLoad();
                     }
                     else
@@ -678,15 +687,16 @@ namespace Turbine_Printer
         }
 
         /// <summary>
-        /// Ends the current cycle as failed, skipping validation. With CurrentWorkType cleared
-        /// first, CompleteJobLoad does not chain a scheduled batch and drops the run when the queue
-        /// is done. The error is shown last so it replaces the status CompleteJobLoad sets. The
+        /// Ends the load as failed, skipping validation. With the queue and CurrentWorkType cleared
+        /// first, CompleteJobLoad loads no further cycle, does not chain a scheduled batch and drops
+        /// the run. The error is shown last so it replaces the status CompleteJobLoad sets. The
         /// body runs on the UI thread, where the nested Dispatcher.Invoke calls run inline.
         /// </summary>
         private void CurrentJobFailed(string error_message)
         {
             this.Dispatcher.Invoke(() =>
             {
+                GangQueue = null;
                 CurrentWorkType = null;
                 CurrentBatch = null;
                 PrintByOrder = false;
@@ -1646,6 +1656,10 @@ namespace Turbine_Printer
                     CurrentJobFailed("Could not submit job data to Wasatch RIP API.");
                 }
             }
+            else
+            {
+                CurrentJobFailed("Could not get the layout for this load from Turbine.");
+            }
         }
 
         private XmlDocument GetWasatchXml()
@@ -1960,14 +1974,14 @@ namespace Turbine_Printer
             qr_code.SetAttribute("HEIGHT", ConfigurationService.QRCodeHeight);
             qr_code.SetAttribute("XPOSITION", ConfigurationService.QRCodeXPosition);
             double temp_height;
-            bool converted = double.TryParse(layout_height.InnerText, out temp_height);
+            bool converted = double.TryParse(layout_height.InnerText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out temp_height);
             temp_height = Double.IsNaN(temp_height) ? 0 : temp_height;
-            double y_position = Convert.ToDouble(temp_height) + Convert.ToDouble(ConfigurationService.QRCodeMargin);
+            double y_position = Convert.ToDouble(temp_height) + Convert.ToDouble(ConfigurationService.QRCodeMargin, System.Globalization.CultureInfo.InvariantCulture);
             if (ConfigurationService.QRCodePlacement == "TOP")
             {
-                y_position = Convert.ToDouble(ConfigurationService.QRCodeMargin);
+                y_position = Convert.ToDouble(ConfigurationService.QRCodeMargin, System.Globalization.CultureInfo.InvariantCulture);
             }
-            qr_code.SetAttribute("YPOSITION", y_position.ToString());
+            qr_code.SetAttribute("YPOSITION", y_position.ToString(System.Globalization.CultureInfo.InvariantCulture));
             XmlNode layout_element = wasatch_layout.SelectSingleNode("/WASATCH/LAYOUT");
             if (layout_element != null) { layout_element.AppendChild(qr_code); }
             return wasatch_layout;
