@@ -1,9 +1,9 @@
 /*
- * Uploads one finished print file to S3 and, once it is uploaded, removes the local copy. StartUpload pulls a job
- * id from the file name, skips names whose id has no digit, then calls LoadProfileCredentials,
- * SetJobData and UploadFileToS3Async in that order. SetJobData stores the file path, id and object
- * key in instance fields, and the upload reads them. ClearUploadedFile then deletes the file and
- * resets those fields to empty strings.
+ * Uploads one finished print file to S3 and, once it is uploaded, removes the local copy.
+ * StartUpload pulls a job id from the file name, skips names whose id has no digit, then calls
+ * LoadProfileCredentials, SetJobData and UploadFileToS3Async in that order. SetJobData stores the
+ * file path, id and object key in instance fields, and the upload reads them. ClearUploadedFile
+ * then deletes the file and resets those fields to empty strings.
  */
 using Amazon;
 using Amazon.S3;

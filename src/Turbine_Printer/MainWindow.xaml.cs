@@ -1973,8 +1973,7 @@ namespace Turbine_Printer
             qr_code.InnerText = id;
             qr_code.SetAttribute("HEIGHT", ConfigurationService.QRCodeHeight);
             qr_code.SetAttribute("XPOSITION", ConfigurationService.QRCodeXPosition);
-            double temp_height;
-            bool converted = double.TryParse(layout_height.InnerText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out temp_height);
+            double temp_height = ParseInvariantDouble(layout_height.InnerText, 0);
             temp_height = Double.IsNaN(temp_height) ? 0 : temp_height;
             double y_position = Convert.ToDouble(temp_height) + Convert.ToDouble(ConfigurationService.QRCodeMargin, System.Globalization.CultureInfo.InvariantCulture);
             if (ConfigurationService.QRCodePlacement == "TOP")
