@@ -68,7 +68,7 @@ namespace Turbine_Printer
             foreach (FileInfo file in hotFolder.GetFiles().OrderBy(p => p.CreationTime).ToArray())
             {
                 string file_name = Path.GetFileName(file.FullName);
-                log.DebugFormat(String.Format("Found files in Caldera hotfolder: {0}.", file_name));
+                log.DebugFormat("Found files in Caldera hotfolder: {0}.", file_name);
                 try
                 {
                     OnProcessedFolderChanged(file.FullName);
@@ -165,7 +165,7 @@ namespace Turbine_Printer
                 {
                     // An error here, such as one for a file the writer still has locked, leaves
                     // the file in place for the next pass.
-                    log.DebugFormat(String.Format("Caught error, retrying move later: {0}", ex.Message));
+                    log.DebugFormat("Caught error, retrying move later: {0}", ex.Message);
                 }
             }
         }

@@ -87,7 +87,7 @@ namespace Turbine_Printer
             log.DebugFormat("Loding credentials for upload and creating transfer utility.");
             s3Client?.Dispose();
             s3Client = new AmazonS3Client(
-                (Amazon.Runtime.AWSCredentials)awsCredentials,
+                awsCredentials,
                 bucketRegion
             );
             transferUtility = new TransferUtility(s3Client);
@@ -103,7 +103,7 @@ namespace Turbine_Printer
             // With prefix "prints/", id "12345" and file "X-12345_01.tif" the key is
             // "prints/12345/X-12345_01.tif"; no separator is added between prefix and id, so the
             // prefix must carry its own.
-            this.uploadKey = string.Format(ConfigurationService.BucketUploadPrefix + this.uploadId + "/" + file_name);
+            this.uploadKey = ConfigurationService.BucketUploadPrefix + this.uploadId + "/" + file_name;
             log.DebugFormat("Upload key: {0}", uploadKey);
         }
 
@@ -111,7 +111,7 @@ namespace Turbine_Printer
         {
             try
             {
-                log.DebugFormat(string.Format("Starting file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey));
+                log.DebugFormat("Starting file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey);
                 var request = new TransferUtilityUploadRequest
                 {
                     BucketName = s3Bucket,
@@ -120,7 +120,7 @@ namespace Turbine_Printer
                 };
 
                 await this.transferUtility.UploadAsync(request);
-                log.DebugFormat(string.Format("Completed file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey));
+                log.DebugFormat("Completed file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey);
                 ClearUploadedFile(this.uploadFile);
             }
             catch (Exception e)
@@ -139,7 +139,7 @@ namespace Turbine_Printer
             {
                 try
                 {
-                    File.Delete(string.Format("{0}", file_path));
+                    File.Delete(file_path);
                 }
                 catch (IOException)
                 {

@@ -84,7 +84,7 @@ namespace Turbine_Printer
         // note: this only performs the GET request and passes data along: does not print anything
         public XmlDocument FetchWasatchData(Queue<GangSheet> gang_queue, string current_work_type, bool print_by_order, int employee_id, Batch current_batch = null, string after_job_id = null)
         {
-            log.InfoFormat(string.Format("Fetching Wasatch Layout: {0} print by order: {1}", current_work_type, print_by_order));
+            log.InfoFormat("Fetching Wasatch Layout: {0} print by order: {1}", current_work_type, print_by_order);
 
             string action_path = "";
             string resumeJobId = null;
@@ -122,7 +122,7 @@ namespace Turbine_Printer
             // same order share a parent print_jobs row.
             if (gang_sheet.chunk_count > 1)
             {
-                log.InfoFormat(string.Format("Requesting chunk {0} of {1} for this layout.", gang_sheet.chunk, gang_sheet.chunk_count));
+                log.InfoFormat("Requesting chunk {0} of {1} for this layout.", gang_sheet.chunk, gang_sheet.chunk_count);
                 request.AddQueryParameter("chunk", gang_sheet.chunk.ToString());
             }
 
@@ -201,7 +201,7 @@ namespace Turbine_Printer
 
         public void PutOrderHeightInTurbine(double height, int employee_id, int order_id, int? job_id = null)
         {
-            log.InfoFormat(string.Format("Putting order data for id: {0} with height: {1}", order_id, height));
+            log.InfoFormat("Putting order data for id: {0} with height: {1}", order_id, height);
             // job_id is authoritative when present —
             // order_id is ambiguous for legacy jobs (one order can produce N gang sheets).
             string action_path = string.Format("print_orders/{0}", order_id);

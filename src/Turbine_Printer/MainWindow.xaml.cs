@@ -285,7 +285,7 @@ namespace Turbine_Printer
             }
             else
             {
-                log.DebugFormat(String.Format("File to delete no longer exists: {0}", file_path));
+                log.DebugFormat("File to delete no longer exists: {0}", file_path);
             }
 
         }
@@ -673,7 +673,7 @@ namespace Turbine_Printer
         /// </summary>
         private void TimeOutCurrentJob(Object source, ElapsedEventArgs e)
         {
-            log.DebugFormat(String.Format("Are there jobs in the rip queue?: {0}", !QueryWasatchRipQueue(CurrentPrintUnit())));
+            log.DebugFormat("Are there jobs in the rip queue?: {0}", !QueryWasatchRipQueue(CurrentPrintUnit()));
             if (QueryWasatchRipQueue(CurrentPrintUnit()))
             {
                 CurrentJobFailed("Timer elapsed for this job and it has failed.");
@@ -771,7 +771,7 @@ namespace Turbine_Printer
                     if ((CurrentWorkType != null && CurrentWorkType != "batch")
                         || (CurrentBatch != null && CurrentBatch.print_type == "single_print" && !PrintByOrder))
                     {
-                        log.DebugFormat(String.Format("Work is not a batch, clearing the gangsheet queue. Current work type: {0}, Current batch {1}", CurrentWorkType, CurrentBatch?.id));
+                        log.DebugFormat("Work is not a batch, clearing the gangsheet queue. Current work type: {0}, Current batch {1}", CurrentWorkType, CurrentBatch?.id);
                         GangQueue = null;
                     }
                 }
@@ -847,8 +847,8 @@ namespace Turbine_Printer
         /// </summary>
         private Queue<GangSheet> ResetCurrentCycle(GangSheet finished)
         {
-            log.DebugFormat(String.Format("Resetting order {0} job {1} chunk {2}. Count of gangsheets: {3}",
-                finished.order_id, finished.job_id, finished.chunk, GangQueue.Count));
+            log.DebugFormat("Resetting order {0} job {1} chunk {2}. Count of gangsheets: {3}",
+                finished.order_id, finished.job_id, finished.chunk, GangQueue.Count);
             return PrintCycleService.WithoutCycle(GangQueue, finished,
                 CurrentWorkType, PrintByOrder, CurrentBatch?.print_type);
         }
@@ -1678,7 +1678,7 @@ namespace Turbine_Printer
             return Task.Run(() =>
             {
 
-                this.Dispatcher.Invoke(() => { DisplayStatusMessage(String.Format(String.Format("Downloading {0} file(s): {1}", FileCount, FileUrl))); });
+                this.Dispatcher.Invoke(() => { DisplayStatusMessage(String.Format("Downloading {0} file(s): {1}", FileCount, FileUrl)); });
                 String filenameFromUrl = HttpUtility.UrlDecode(Path.GetFileNameWithoutExtension(FileUrl));
                 log.DebugFormat("File without extension from url is: {0}", filenameFromUrl);
 
@@ -1790,7 +1790,7 @@ namespace Turbine_Printer
             var request = new RestRequest(Method.GET);
 
             IRestResponse response = client.Execute(request);
-            log.DebugFormat(String.Format("Querying for Layout to Print. Response from Wasatch XML Status Code {0}: {1}", ReturnNumericStatusCode(response.StatusCode), response.Content));
+            log.DebugFormat("Querying for Layout to Print. Response from Wasatch XML Status Code {0}: {1}", ReturnNumericStatusCode(response.StatusCode), response.Content);
 
             if (response.Content != null)
             {
@@ -1854,7 +1854,7 @@ namespace Turbine_Printer
                         "    <DELETE printunit=\"" + PrintUnit + "\" index=\"" + item_index.Value + "\" />\r\n" +
                         "</WASATCH> ");
 
-                        log.DebugFormat("Sending delete command for already printed file: {0}", (object)wasatch_print_command.InnerText);
+                        log.DebugFormat("Sending delete command for already printed file: {0}", wasatch_print_command.InnerText);
 
                         SubmitWasatchXml(wasatch_print_command, PrintUnit);
                     }
@@ -1880,7 +1880,7 @@ namespace Turbine_Printer
             IRestResponse response = client.Execute(request);
             log.DebugFormat("Response from Wasatch XML: {0}", response.Content);
 
-            if ((object)response != null)
+            if (response != null)
             {
                 XmlDocument wasatch_data = new XmlDocument();
                 wasatch_data.LoadXml(response.Content);
@@ -1975,7 +1975,7 @@ namespace Turbine_Printer
             qr_code.SetAttribute("XPOSITION", ConfigurationService.QRCodeXPosition);
             double temp_height = ParseInvariantDouble(layout_height.InnerText, 0);
             temp_height = Double.IsNaN(temp_height) ? 0 : temp_height;
-            double y_position = Convert.ToDouble(temp_height) + Convert.ToDouble(ConfigurationService.QRCodeMargin, System.Globalization.CultureInfo.InvariantCulture);
+            double y_position = temp_height + Convert.ToDouble(ConfigurationService.QRCodeMargin, System.Globalization.CultureInfo.InvariantCulture);
             if (ConfigurationService.QRCodePlacement == "TOP")
             {
                 y_position = Convert.ToDouble(ConfigurationService.QRCodeMargin, System.Globalization.CultureInfo.InvariantCulture);
