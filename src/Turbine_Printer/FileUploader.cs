@@ -157,8 +157,7 @@ namespace Turbine_Printer
             // Keeps the file name without extension, takes the segment after the first '-' up to
             // the next '-', then the part before the first '_': "X-12345_01.tif" gives "12345". A
             // name with no '-' makes index 1 out of range and throws.
-            var fileName = Path.GetFileNameWithoutExtension(filePath).Split('-')[1].Split('_')[0];
-            return fileName;
+            return Path.GetFileNameWithoutExtension(filePath).Split('-')[1].Split('_')[0];
         }
 
         private string RemoveCalderaId(string filePath)

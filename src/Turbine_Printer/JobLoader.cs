@@ -67,8 +67,7 @@ namespace Turbine_Printer
                 log.DebugFormat("Received JSON response from API: {0}", response.Content);
                 // The JSON array becomes the queue in array order, so its first element is
                 // dequeued first.
-                Queue<GangSheet> list = JsonConvert.DeserializeObject<Queue<GangSheet>>(response.Content);
-                return list;
+                return JsonConvert.DeserializeObject<Queue<GangSheet>>(response.Content);
             }
             else
             {
